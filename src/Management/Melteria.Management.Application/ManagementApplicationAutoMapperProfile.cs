@@ -1,0 +1,10 @@
+using AutoMapper;
+
+namespace Melteria.Management;
+
+public class ManagementApplicationAutoMapperProfile : Profile
+{
+    public ManagementApplicationAutoMapperProfile()
+    {
+    }
+}

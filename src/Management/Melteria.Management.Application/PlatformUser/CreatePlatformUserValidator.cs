@@ -1,0 +1,29 @@
+using FluentValidation;
+using Melteria.Management.Localization;
+using Melteria.Shared.Application.Validators;
+using Microsoft.Extensions.Localization;
+using Volo.Abp.Identity;
+
+namespace Melteria.Management.PlatformUser;
+
+public class CreatePlatformUserValidator : AbstractValidator<CreatePlatformUserDto>
+{
+    public CreatePlatformUserValidator(IStringLocalizer<ManagementResource> localizer)
+    {
+        RuleFor(x => x.UserName).NotEmpty()
+            .MaximumLength(IdentityUserConsts.MaxUserNameLength)
+            .WithName("UserName");
+
+        RuleFor(x => x.Email).NotEmpty()
+            .EmailAddress()
+            .MaximumLength(IdentityUserConsts.MaxEmailLength)
+            .WithName("Email");
+
+        RuleFor(x => x.Password).NotEmpty().MaximumLength(IdentityUserConsts.MaxPasswordLength)
+            .WithName("Password");
+
+        RuleFor(x => x.PhoneNumber).NotEmpty()
+            .MaximumLength(IdentityUserConsts.MaxPhoneNumberLength)
+            .WithName("PhoneNumber");
+    }
+}

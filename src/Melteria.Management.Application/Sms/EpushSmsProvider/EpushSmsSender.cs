@@ -1,0 +1,52 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Melteria.Management.Sms;
+using Melteria.Management.UrlShorten;
+using Volo.Abp.DependencyInjection;
+using Volo.Abp.Settings;
+using Volo.Abp.Sms;
+
+namespace Melteria.Management.Sms.EpushSmsProvider;
+
+[ExposeKeyedService<ISmsSender>("epush")] // Expose as keyed service for custom SMS provider
+public class EpushSmsSender : SmsSenderBase<Melteria.Management.EpushSmsProvider.EpushConfiguration>, ITransientDependency
+{
+    private readonly ISettingProvider _settingProvider;
+    private readonly IUrlShorten UrlShorten;
+    private System.Net.Http.IHttpClientFactory HttpClientFactory;
+
+
+    public EpushSmsSender(ISettingProvider settingProvider, IUrlShorten urlShorten, System.Net.Http.IHttpClientFactory httpClientFactory)
+    {
+        _settingProvider = settingProvider;
+        UrlShorten = urlShorten;
+        HttpClientFactory = httpClientFactory;
+    }
+    public override async Task SendAsync(SmsMessage smsMessage)
+    {
+        Configuration.UserId = (await _settingProvider.GetOrNullAsync("SMS.SMSProviderUserName")) ?? Configuration.UserId;
+        Configuration.Password = (await _settingProvider.GetOrNullAsync("SMS.SMSProviderPassword")) ?? Configuration.Password;
+        Configuration.Sender = (await _settingProvider.GetOrNullAsync("SMS.SMSProviderSender")) ?? Configuration.Sender;
+        Configuration.Url = (await _settingProvider.GetOrNullAsync("SMS.SMSProviderLink")) ?? Configuration.Url;
+        Configuration.TestingMode = await _settingProvider.GetAsync<bool>("SMS.SMSTestMode", true);
+        Configuration.TestNumber = (await _settingProvider.GetOrNullAsync("SMS.SMSTestNumber")) ?? Configuration.TestNumber;
+
+       var urlPattern = new Regex(@"\bhttps?:\/\/[^\s()<>]+(?:\([\w\d]+\)|([^[\s\p{P}]\s]|))");
+        List<string> urls = urlPattern.Matches(smsMessage.Text).Select(match => match.Value).ToList();
+        string messgeText = smsMessage.Text;
+
+        foreach (var url in urls)
+        {
+            var shortUrl = await UrlShorten.Shorten(url);
+            messgeText = messgeText.Replace(url, shortUrl);
+        }
+
+        var getUrl = string.Format(Configuration.Url, Configuration.UserId, Configuration.Password, System.Uri.EscapeDataString(messgeText), Configuration.Sender, Configuration.TestingMode ? Configuration.TestNumber : smsMessage.PhoneNumber);
+        var client = HttpClientFactory.CreateClient();
+        var response = await client.GetAsync(getUrl);
+
+        smsMessage.Properties.Add("VendorReply", await response.Content.ReadAsStringAsync());
+    }
+}

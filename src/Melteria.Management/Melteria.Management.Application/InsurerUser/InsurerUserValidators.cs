@@ -1,0 +1,26 @@
+using FluentValidation;
+using Melteria.Management.Localization;
+using Microsoft.Extensions.Localization;
+
+namespace Melteria.Management.InsurerUser;
+
+public sealed class CreateInsurerUserDtoValidator : AbstractValidator<CreateInsurerUserDto>
+{
+    public CreateInsurerUserDtoValidator(IStringLocalizer<ManagementResource> localizer)
+    {
+        RuleFor(x => x.ProviderId).NotEmpty().WithMessage(localizer["ErrorCode:Management:412", "ProviderId", "InsurerUser"]);
+        RuleFor(x => x.UserName).NotEmpty().MaximumLength(256).WithMessage(localizer["ErrorCode:Management:412", "UserName", "InsurerUser"]);
+        RuleFor(x => x.Name).NotEmpty().MaximumLength(256).WithMessage(localizer["ErrorCode:Management:412", "Name", "InsurerUser"]);
+        RuleFor(x => x.Password).NotEmpty().WithMessage(localizer["ErrorCode:Management:412", "Password", "InsurerUser"]);
+        RuleFor(x => x.Email).MaximumLength(256);
+    }
+}
+
+public sealed class UpdateInsurerUserDtoValidator : AbstractValidator<UpdateInsurerUserDto>
+{
+    public UpdateInsurerUserDtoValidator(IStringLocalizer<ManagementResource> localizer)
+    {
+        RuleFor(x => x.Name).NotEmpty().MaximumLength(256).WithMessage(localizer["ErrorCode:Management:412", "Name", "InsurerUser"]);
+        RuleFor(x => x.Email).MaximumLength(256);
+    }
+}

@@ -1,0 +1,26 @@
+using FluentValidation;
+using Melteria.Management.Localization;
+using Microsoft.Extensions.Localization;
+
+namespace Melteria.Management.Branch;
+public sealed class CreateUpdateBranchDtoValidator : AbstractValidator<CreateUpdateBranchDto>
+{
+    public CreateUpdateBranchDtoValidator(IStringLocalizer<ManagementResource> localizer)
+    {
+        RuleFor(c => c.Code)
+            .NotEmpty()
+            .WithMessage(localizer["ErrorCode:Management:412", "Code", "Branch"])
+             .WithName("Code");
+
+
+
+        RuleFor(c => c.Name)
+.NotEmpty()
+.WithMessage(localizer["ErrorCode:Management:412", "Name", "Branch"])
+.WithName("Name");
+
+
+
+
+    }
+}

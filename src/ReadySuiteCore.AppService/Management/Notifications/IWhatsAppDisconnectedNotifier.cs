@@ -1,0 +1,6 @@
+namespace Melteria.Management.Notifications;
+
+public interface IWhatsAppDisconnectedNotifier
+{
+    Task NotifyAsync(string instanceName, string connectionState);
+}
