@@ -107,6 +107,9 @@ namespace Volo.Abp
     public class ApplicationInitializationContext(IServiceProvider serviceProvider)
     {
         public IServiceProvider ServiceProvider { get; } = serviceProvider;
+        public Microsoft.AspNetCore.Builder.IApplicationBuilder ApplicationBuilder { get; init; }
+
+        public Microsoft.AspNetCore.Builder.IApplicationBuilder GetApplicationBuilder() => ApplicationBuilder;
     }
 
     public static class AbpApplicationExtensions
@@ -131,10 +134,11 @@ namespace Volo.Abp
             return moduleList;
         }
 
-        public static async Task InitializeApplicationAsync(this IServiceProvider serviceProvider)
+        /// <summary>Runs each module's OnApplicationInitializationAsync, dependencies first.</summary>
+        public static async Task InitializeApplicationAsync(this Microsoft.AspNetCore.Builder.IApplicationBuilder app)
         {
-            var context = new ApplicationInitializationContext(serviceProvider);
-            foreach (var module in serviceProvider.GetRequiredService<AbpModuleList>().Modules)
+            var context = new ApplicationInitializationContext(app.ApplicationServices) { ApplicationBuilder = app };
+            foreach (var module in app.ApplicationServices.GetRequiredService<AbpModuleList>().Modules)
             {
                 await module.OnApplicationInitializationAsync(context);
             }
