@@ -76,6 +76,8 @@ namespace Dignite.Abp.Notifications
         void Define(INotificationDefinitionContext context);
     }
 
+    /// <summary>Each derived provider is registered as INotificationDefinitionProvider, whatever its name.</summary>
+    [ExposeServices(typeof(INotificationDefinitionProvider))]
     public abstract class NotificationDefinitionProvider : INotificationDefinitionProvider, ITransientDependency
     {
         public abstract void Define(INotificationDefinitionContext context);
