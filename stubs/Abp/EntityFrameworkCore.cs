@@ -162,6 +162,7 @@ namespace Volo.Abp.EntityFrameworkCore
         public override void Customize(ModelBuilder modelBuilder, DbContext context)
         {
             base.Customize(modelBuilder, context);
+            modelBuilder.Ignore<ExtraPropertyDictionary>();
             var configure = context.GetType().GetMethod("ConfigureAbpConcepts");
             foreach (var entityType in modelBuilder.Model.GetEntityTypes().Where(t => !t.IsOwned() && t.BaseType == null).ToList())
             {
