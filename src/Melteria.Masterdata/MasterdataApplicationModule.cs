@@ -1,0 +1,5 @@
+using Volo.Abp.Modularity;
+
+namespace Melteria.Masterdata;
+
+public class MasterdataApplicationModule : AbpModule;

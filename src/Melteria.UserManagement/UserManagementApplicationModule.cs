@@ -1,0 +1,5 @@
+using Volo.Abp.Modularity;
+
+namespace Melteria.UserManagement;
+
+public class UserManagementApplicationModule : AbpModule;
