@@ -1,6 +1,5 @@
 using FluentValidation;
 using Melteria.Management.Localization;
-using Melteria.Shared.Application.Validators;
 using Microsoft.Extensions.Localization;
 using Volo.Abp.Identity;
 

@@ -1,5 +1,4 @@
 using Melteria.Management.EventArgs;
-using Melteria.Management.Tenant;
 using Melteria.Masterdata.Provider;
 using System;
 using System.Threading.Tasks;

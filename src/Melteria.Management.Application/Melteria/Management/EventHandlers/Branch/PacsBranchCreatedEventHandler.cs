@@ -1,6 +1,5 @@
 using Melteria.Management.Branch;
 using Melteria.Management.EventArgs;
-using Melteria.Management.Tenant;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
