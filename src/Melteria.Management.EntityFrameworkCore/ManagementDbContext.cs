@@ -11,6 +11,7 @@ using Melteria.UserManagement.Patient;
 using Melteria.UserManagement.PerformingPhysician;
 using Melteria.UserManagement.ReferringPhysician;
 using Microsoft.EntityFrameworkCore;
+using Volo.Abp.Data;
 using Volo.Abp.EntityFrameworkCore;
 using Volo.Abp.Identity;
 using Volo.Abp.SettingManagement;
@@ -34,6 +35,9 @@ public class ManagementDbContext : AbpDbContext<ManagementDbContext>
     protected override void OnModelCreating(ModelBuilder builder)
     {
         base.OnModelCreating(builder);
+
+        // ExtraProperties is a JSON column (mapped with ABP's concepts after this), not an entity of its own.
+        builder.Ignore<ExtraPropertyDictionary>();
 
         builder.ConfigureIdentity();
         builder.ConfigureSettingManagement();

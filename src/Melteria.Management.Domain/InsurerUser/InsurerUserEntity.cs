@@ -17,7 +17,7 @@ public class InsurerUserEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public virtual string ProviderName { get; protected set; }
     public virtual string UserName { get; protected set; }
     public virtual string Name { get; protected set; }
-    public virtual string Email { get; protected set; }
+    public virtual string? Email { get; protected set; }
     public virtual bool IsActive { get; protected set; }
 
     /// <summary>A new insurer user is active.</summary>

@@ -16,15 +16,15 @@ public class PlatformUserEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public virtual Guid? TenantId { get; protected set; }
     public virtual Guid UserId { get; protected set; }
     public virtual string UserName { get; protected set; }
-    public virtual string Email { get; protected set; }
+    public virtual string? Email { get; protected set; }
 
     /// <summary>Carried in memory from creation only; never stored.</summary>
-    public virtual string Password { get; protected set; }
+    public virtual string? Password { get; protected set; }
 
-    public virtual string PhoneNumber { get; protected set; }
-    public virtual string Name { get; protected set; }
-    public virtual string SurName { get; protected set; }
-    public virtual string IdentityNumber { get; protected set; }
+    public virtual string? PhoneNumber { get; protected set; }
+    public virtual string? Name { get; protected set; }
+    public virtual string? SurName { get; protected set; }
+    public virtual string? IdentityNumber { get; protected set; }
     public virtual bool IsActive { get; protected set; }
     public virtual bool LockoutEnabled { get; protected set; }
     public virtual DateTime? LastLoginDate { get; protected set; }
@@ -92,8 +92,8 @@ public class PlatformUserBranchRoleValueObject
     public virtual Guid PlatformUserId { get; protected set; }
     public virtual Guid UserId { get; protected set; }
     public virtual Guid RoleId { get; protected set; }
-    public virtual string RoleName { get; protected set; }
-    public virtual string BranchName { get; protected set; }
+    public virtual string? RoleName { get; protected set; }
+    public virtual string? BranchName { get; protected set; }
     public virtual bool Active { get; protected set; }
     public virtual bool Default { get; protected set; }
 }

@@ -31,5 +31,5 @@ public class InsuranceProviderValueObject
         InsuranceProviderName = insuranceProviderName;
     }
 
-    public virtual string InsuranceProviderName { get; protected set; }
+    public virtual string? InsuranceProviderName { get; protected set; }
 }

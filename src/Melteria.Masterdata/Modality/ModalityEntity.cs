@@ -31,7 +31,7 @@ public class BranchValueObject
         BranchName = branchName;
     }
 
-    public virtual string BranchName { get; protected set; }
+    public virtual string? BranchName { get; protected set; }
 }
 
 /// <summary>The modality group of a modality, owned by the modality.</summary>
@@ -44,5 +44,5 @@ public class ModalityGroupValueObject
         ModalityGroupName = modalityGroupName;
     }
 
-    public virtual string ModalityGroupName { get; protected set; }
+    public virtual string? ModalityGroupName { get; protected set; }
 }

@@ -32,5 +32,5 @@ public class ServiceGroupValueObject
         ServiceGroupName = serviceGroupName;
     }
 
-    public virtual string ServiceGroupName { get; protected set; }
+    public virtual string? ServiceGroupName { get; protected set; }
 }

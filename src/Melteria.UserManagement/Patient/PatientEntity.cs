@@ -43,5 +43,5 @@ public class AddressValueObject
         CityName = cityName;
     }
 
-    public virtual string CityName { get; protected set; }
+    public virtual string? CityName { get; protected set; }
 }

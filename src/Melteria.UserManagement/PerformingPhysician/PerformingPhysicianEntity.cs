@@ -46,5 +46,5 @@ public class ModalityGroupValueObject
         ModalityGroupName = modalityGroupName;
     }
 
-    public virtual string ModalityGroupName { get; protected set; }
+    public virtual string? ModalityGroupName { get; protected set; }
 }
