@@ -1,3 +1,6 @@
+using AbpExt.BranchAuthorityManagement;
+using AbpExt.WhatsApp;
+using Dignite.Abp.NotificationCenter;
 using Melteria.Management.Branch;
 using Melteria.Management.InsurerUser;
 using Melteria.Management.NotificationConfiguration;
@@ -11,9 +14,9 @@ using Melteria.UserManagement.Patient;
 using Melteria.UserManagement.PerformingPhysician;
 using Melteria.UserManagement.ReferringPhysician;
 using Microsoft.EntityFrameworkCore;
-using Volo.Abp.Data;
 using Volo.Abp.EntityFrameworkCore;
 using Volo.Abp.Identity;
+using Volo.Abp.PermissionManagement;
 using Volo.Abp.SettingManagement;
 using Volo.Abp.TenantManagement;
 using LocalizationTextEntity = Melteria.Management.Domain.LocalizationText.LocalizationText;
@@ -36,12 +39,13 @@ public class ManagementDbContext : AbpDbContext<ManagementDbContext>
     {
         base.OnModelCreating(builder);
 
-        // ExtraProperties is a JSON column (mapped with ABP's concepts after this), not an entity of its own.
-        builder.Ignore<ExtraPropertyDictionary>();
-
         builder.ConfigureIdentity();
         builder.ConfigureSettingManagement();
         builder.ConfigureTenantManagement();
+        builder.ConfigurePermissionManagement();
+        builder.ConfigureNotificationCenter();
+        builder.ConfigureWhatsApp();
+        builder.ConfigureBranchAuthority();
 
         builder.ConfigureManagement();
         builder.ConfigureMasterdata();
@@ -64,7 +68,6 @@ public static class ManagementDbContextModelCreatingExtensions
         builder.Entity<PlatformUserEntity>(b =>
         {
             b.ToTable("PlatformUsers");
-            b.Ignore(x => x.Password);
             b.Property(x => x.UserName).HasMaxLength(IdentityUserConsts.MaxUserNameLength);
             b.Property(x => x.Email).HasMaxLength(IdentityUserConsts.MaxEmailLength);
             b.Property(x => x.PhoneNumber).HasMaxLength(IdentityUserConsts.MaxPhoneNumberLength);

@@ -115,8 +115,10 @@ namespace Volo.Abp
     public static class AbpApplicationExtensions
     {
         /// <summary>Loads the module graph depth-first, registers each module assembly by convention and runs ConfigureServices.</summary>
-        public static AbpModuleList AddApplication<TStartupModule>(this IServiceCollection services) where TStartupModule : AbpModule
+        public static AbpModuleList AddApplication<TStartupModule>(this IServiceCollection services, IConfiguration configuration)
+            where TStartupModule : AbpModule
         {
+            services.Replace(ServiceDescriptor.Singleton(configuration));
             var modules = new List<AbpModule>();
             Visit(typeof(TStartupModule), modules, new HashSet<Type>());
             var moduleList = new AbpModuleList(modules);

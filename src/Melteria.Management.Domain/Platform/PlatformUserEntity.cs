@@ -18,7 +18,6 @@ public class PlatformUserEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public virtual string UserName { get; protected set; }
     public virtual string? Email { get; protected set; }
 
-    /// <summary>Carried in memory from creation only; never stored.</summary>
     public virtual string? Password { get; protected set; }
 
     public virtual string? PhoneNumber { get; protected set; }
@@ -62,11 +61,6 @@ public class PlatformUserEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public void SetActive(bool isActive)
     {
         IsActive = isActive;
-    }
-
-    public void AddUserBranchRole(PlatformUserBranchRoleValueObject userBranchRole)
-    {
-        _userBranchRoles.Add(userBranchRole);
     }
 }
 

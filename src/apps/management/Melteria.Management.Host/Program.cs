@@ -2,7 +2,7 @@ using Melteria.Management;
 using Volo.Abp;
 
 var builder = WebApplication.CreateBuilder(args);
-builder.Services.AddApplication<ManagementHostModule>();
+builder.Services.AddApplication<ManagementHostModule>(builder.Configuration);
 var app = builder.Build();
 await app.InitializeApplicationAsync();
 await app.RunAsync();
