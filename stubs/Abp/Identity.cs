@@ -84,7 +84,7 @@ namespace Volo.Abp.Identity
         public async Task<IdentityUser> GetByIdAsync(Guid id)
             => await FindByIdAsync(id.ToString()) ?? throw new EntityNotFoundException(typeof(IdentityUser), id);
 
-        public Task<IdentityResult> SetLockoutEnabledAsync(IdentityUser user, bool isEnabled) => base.SetLockoutEnabledAsync(user, isEnabled);
+        public new Task<IdentityResult> SetLockoutEnabledAsync(IdentityUser user, bool isEnabled) => base.SetLockoutEnabledAsync(user, isEnabled);
     }
 
     public class IdentityRoleManager(
