@@ -238,7 +238,11 @@ namespace Volo.Abp.Domain.Repositories
 
         public async Task<TEntity> InsertAsync(TEntity entity, bool autoSave = false, CancellationToken cancellationToken = default)
         {
-            await DbContext.Set<TEntity>().AddAsync(entity, cancellationToken);
+            var entry = await DbContext.Set<TEntity>().AddAsync(entity, cancellationToken);
+            if (entity is IHasCreationTime { CreationTime.Ticks: 0 })
+            {
+                entry.Property(nameof(IHasCreationTime.CreationTime)).CurrentValue = DateTime.Now; // ABP sets it once the entity is tracked
+            }
             await SaveIfAsync(autoSave, cancellationToken);
             return entity;
         }
