@@ -119,8 +119,10 @@ namespace AbpExt.WhatsApp
         public override void ConfigureServices(ServiceConfigurationContext context)
         {
             var configuration = context.Services.GetConfiguration();
-            MessageManager.UrgentNotificationNames = new HashSet<string>(
-                configuration.GetSection("WhatsApp:UrgentNotificationNames").Get<string[]>() ?? []);
+            if (configuration.GetSection("WhatsApp:UrgentNotificationNames").Get<string[]>() is { } urgentNames)
+            {
+                MessageManager.UrgentNotificationNames = new HashSet<string>(urgentNames);
+            }
 
             // Built when resolved, so the address is the current tenant's setting at that moment.
             context.Services.AddTransient(sp =>

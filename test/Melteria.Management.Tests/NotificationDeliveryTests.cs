@@ -70,7 +70,8 @@ public class NotificationDeliveryTests(NotificationFactory factory)
             var stored = await StoredAsync(tenant, sp => sp.GetRequiredService<IRepository<Stored.Notification, Guid>>().GetListAsync());
             Assert.Equal("reply:" + path, stored.Single(n => n.Data.NotificationHandlerType == NotificationHandlerType.Sms).GetProperty<string>("VendorReply"));
             var message = (await StoredAsync(tenant, sp => sp.GetRequiredService<IRepository<Message, Guid>>().GetListAsync())).Single();
-            Assert.Equal(("0100", "Wa sms1 https://sho.rt/w1", MessageStatusEnum.Pending), (message.PhoneNumber, message.MessageContent, message.MessageStatus));
+            Assert.Equal(("0100", "Wa sms1 https://sho.rt/w1", MessageStatusEnum.Pending, true),
+                (message.PhoneNumber, message.MessageContent, message.MessageStatus, message.IsUrgent));
             Assert.All(await StoredAsync(tenant, sp => sp.GetRequiredService<IRepository<Stored.UserNotification, Guid>>().GetListAsync()),
                 n => Assert.Equal(UserNotificationState.Read, n.State));
         }

@@ -19,6 +19,7 @@ public class NotificationFactory : ManagementFactory
     {
         Settings["UrlShortenConfiguration:BaseUrl"] = Url;
         Settings["UrlShortenConfiguration:Token"] = "tok";
+        Settings["WhatsApp:UrgentNotificationNames:0"] = "T.Send";
     }
 
     private static string Start()
