@@ -22,7 +22,10 @@ namespace Volo.Abp.EntityFrameworkCore
 {
     public interface IAbpEfCoreDbContext
     {
-        IServiceProvider ServiceProvider { get; set; }
+        IServiceProvider ServiceProvider { get; }
+
+        /// <summary>Called by the unit of work that creates the context.</summary>
+        void Initialize(IServiceProvider serviceProvider);
     }
 
     public static class AbpDbContextOptions
@@ -34,7 +37,20 @@ namespace Volo.Abp.EntityFrameworkCore
     public abstract class AbpDbContext<TDbContext>(DbContextOptions<TDbContext> options) : DbContext(options), IAbpEfCoreDbContext
         where TDbContext : DbContext
     {
-        public IServiceProvider ServiceProvider { get; set; }
+        public IServiceProvider ServiceProvider { get; private set; }
+
+        /// <summary>Also sets CreationTime as soon as a new entity is tracked, as ABP does (not only when saving).</summary>
+        public void Initialize(IServiceProvider serviceProvider)
+        {
+            ServiceProvider = serviceProvider;
+            ChangeTracker.Tracked += (_, e) =>
+            {
+                if (e.Entry.State == EntityState.Added && !e.Entry.Metadata.IsOwned())
+                {
+                    SetIfDefault(e.Entry, nameof(IHasCreationTime.CreationTime), DateTime.Now);
+                }
+            };
+        }
 
         protected Guid? CurrentTenantId => ServiceProvider?.GetService<ICurrentTenant>()?.Id;
 
@@ -103,7 +119,6 @@ namespace Volo.Abp.EntityFrameworkCore
                 switch (entry.State)
                 {
                     case EntityState.Added:
-                        SetIfDefault(entry, nameof(IHasCreationTime.CreationTime), now);
                         SetIfDefault(entry, nameof(IMayHaveCreator.CreatorId), ServiceProvider?.GetService<ICurrentUser>()?.Id);
                         if (entry.Entity is IMultiTenant)
                         {
@@ -238,11 +253,7 @@ namespace Volo.Abp.Domain.Repositories
 
         public async Task<TEntity> InsertAsync(TEntity entity, bool autoSave = false, CancellationToken cancellationToken = default)
         {
-            var entry = await DbContext.Set<TEntity>().AddAsync(entity, cancellationToken);
-            if (entity is IHasCreationTime { CreationTime.Ticks: 0 })
-            {
-                entry.Property(nameof(IHasCreationTime.CreationTime)).CurrentValue = DateTime.Now; // ABP sets it once the entity is tracked
-            }
+            await DbContext.Set<TEntity>().AddAsync(entity, cancellationToken);
             await SaveIfAsync(autoSave, cancellationToken);
             return entity;
         }

@@ -56,7 +56,7 @@ namespace Volo.Abp.Uow
                 dbContext = (DbContext)ActivatorUtilities.CreateInstance(serviceProvider, dbContextType);
                 if (dbContext is IAbpEfCoreDbContext abpDbContext)
                 {
-                    abpDbContext.ServiceProvider = serviceProvider;
+                    abpDbContext.Initialize(serviceProvider);
                 }
                 if (isTransactional)
                 {
