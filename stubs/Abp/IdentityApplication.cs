@@ -92,6 +92,7 @@ namespace Volo.Abp.Identity
         {
             var user = new IdentityUser(GuidGenerator.Create(), input.UserName, input.Email, CurrentTenant.Id);
             (await userManager.CreateAsync(Apply(user, input), input.Password)).CheckErrors();
+            (await userManager.SetLockoutEnabledAsync(user, input.LockoutEnabled)).CheckErrors();
             (await userManager.AddToRolesAsync(user, input.RoleNames ?? [])).CheckErrors();
             return ToDto(user);
         }

@@ -1,6 +1,6 @@
 // Stand-in for ABP Framework (Volo.Abp.Authorization, Volo.Abp.PermissionManagement): permission grants per tenant to a role
-// ("R", role name) or a user ("U", user id), the permission checker for a principal, the authorization service, the
-// permission manager and the permission-management application service.
+// ("R", role name), a user ("U", user id) or, on the host side, a service client ("C", client id), the permission checker
+// for a principal, the authorization service, the permission manager and the permission-management application service.
 using System.Security.Claims;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -39,7 +39,7 @@ namespace Volo.Abp.Authorization.Permissions
     }
 
     /// <summary>A defined permission is granted to a principal when it is granted to its user or one of its roles, in the
-    /// principal's tenant (else the current one).</summary>
+    /// principal's tenant (else the current one), or to its client on the host side.</summary>
     public class PermissionChecker(
         IPermissionDefinitionManager definitionManager, IRepository<PermissionGrant, Guid> grantRepository,
         ICurrentTenant currentTenant, IUnitOfWorkManager unitOfWorkManager) : IPermissionChecker, ITransientDependency
@@ -58,6 +58,7 @@ namespace Volo.Abp.Authorization.Permissions
             keys.AddRange(claimsPrincipal?.FindAll(AbpClaimTypes.Role).Select(c => (PermissionGrant.RoleProvider, c.Value)) ?? []);
             var roleNames = keys.Where(k => k.ProviderName == PermissionGrant.RoleProvider).Select(k => k.ProviderKey).ToList();
             var userKey = keys.FirstOrDefault(k => k.ProviderName == PermissionGrant.UserProvider).ProviderKey;
+            var clientId = claimsPrincipal?.FindFirst(AbpClaimTypes.ClientId)?.Value;
 
             using (currentTenant.Change(claimsPrincipal.FindTenantId() ?? currentTenant.Id))
             using (unitOfWorkManager.Begin())
@@ -68,6 +69,14 @@ namespace Volo.Abp.Authorization.Permissions
                                  (g.ProviderName == PermissionGrant.RoleProvider && roleNames.Contains(g.ProviderKey))))
                     .Select(g => g.Name)
                     .ToListAsync();
+                if (clientId != null)
+                {
+                    using var host = currentTenant.Change(null);
+                    granted.AddRange(await (await grantRepository.GetQueryableAsync())
+                        .Where(g => names.Contains(g.Name) && g.ProviderName == PermissionGrant.ClientProvider && g.ProviderKey == clientId)
+                        .Select(g => g.Name)
+                        .ToListAsync());
+                }
                 foreach (var name in names)
                 {
                     result.Result[name] = await definitionManager.GetOrNullAsync(name) != null && granted.Contains(name)
@@ -115,7 +124,7 @@ namespace Volo.Abp.PermissionManagement
 {
     public class PermissionGrant : Entity<Guid>, IMultiTenant
     {
-        public const string RoleProvider = "R", UserProvider = "U";
+        public const string RoleProvider = "R", UserProvider = "U", ClientProvider = "C";
 
         protected PermissionGrant() { }
 

@@ -68,6 +68,14 @@ public class PermissionTests(ManagementFactory factory)
         Assert.Contains("At most 50", (string)tooMany.Json["error"]!["message"]);
         var clerk = factory.Client(userId.ToString(), tenant.ToString());
         Assert.Equal(403, (await clerk.PostJsonAsync($"/api/app/user-permission-check/check?userId={userId}", names)).Status);
+
+        await factory.InTenantAsync(null, sp => sp.GetRequiredService<IPermissionManager>()
+            .SetAsync("Management.Internal.CheckUserPermissions", "C", "Melteria_DicomEngine", true).ContinueWith(_ => 0));
+        Task<(int Status, JToken Json)> AsClient(string client)
+            => factory.Client(null, tenant.ToString(), client).PostJsonAsync($"/api/app/user-permission-check/check?userId={userId}", names);
+        var engine = await AsClient("Melteria_DicomEngine");
+        Assert.Equal((200, true), (engine.Status, (bool)engine.Json["Management.UserPin.Reset"]!));
+        Assert.Equal(403, (await AsClient("Melteria_Other")).Status);
     }
 }
 

@@ -46,6 +46,7 @@ public class PlatformUserTests(ManagementFactory factory)
         Assert.Equal(["ann", "bob", "cat"], factory.Events<SendCreatePlatformUser>().Where(e => e.TenantId == t).Select(e => e.UserName).Order());
         Assert.Equal(["ann"], await Names("?isActive=true&sorting=userName desc&skipCount=1&maxResultCount=5"));
         Assert.Equal(2, (int)(await Get("?isActive=true&maxResultCount=1"))["totalCount"]);
+        Assert.False((await Users(m => m.GetByIdAsync(userId))).LockoutEnabled);
 
         var edit = await Get($"/{id}/update-platform-user");
         (edit["email"], edit["name"]) = ("ann2@m.io", "Anna");
@@ -62,6 +63,8 @@ public class PlatformUserTests(ManagementFactory factory)
         Assert.Equal(userId, factory.Events<SendDeletePlatformUser>().Single(e => e.TenantId == t).UserId);
         Assert.Null(await Users(m => m.FindByIdAsync(userId.ToString())));
         Assert.Equal(["bob", "cat"], await Names("?sorting=userName"));
+        var missing = await http.DeleteJsonAsync($"{Url}/{Guid.NewGuid()}/platform-user");
+        Assert.Equal((403, "ErrorCode:Management:414"), (missing.Status, (string)missing.Json["error"]["code"]));
     }
 
     [Fact]

@@ -129,7 +129,7 @@ namespace Melteria.Management.PlatformUser
                 Name = input.Name,
                 SurName = input.SurName,
                 CurrentUserId= CurrentUser?.Id,
-                CurrentUserName= CurrentUser?.Name,
+                CurrentUserName= CurrentUser?.UserName,
                 TenantId=(CurrentTenant.Id)
             });
 
@@ -235,8 +235,8 @@ namespace Melteria.Management.PlatformUser
             var entity=(await PlatformUserManager.GetAsync(id)).Value;
             if(entity == null)
             {
-                throw new BusinessException(Localizer["ErrorCode:Management:414", "PlatformUser", id],
-                    "ErrorCode:Management:414", logLevel: LogLevel.Warning);
+                throw new BusinessException("ErrorCode:Management:414",
+                    Localizer["ErrorCode:Management:414", "PlatformUser", id], logLevel: LogLevel.Warning);
             }
             
             var platformUserDeleteResult = await PlatformUserManager.DeleteAsync(id);
