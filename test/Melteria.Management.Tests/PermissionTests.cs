@@ -53,7 +53,8 @@ public class PermissionTests(ManagementFactory factory)
         });
         string[] names = ["Management.UserPin.Reset", "Management.LocalizationText", "Management.NotificationConfigurationSettings", "Management.NotificationTemplateManagement", "No.Such.Permission"];
         var admin = factory.Client(tenant: tenant.ToString());
-        Task<(int Status, JToken Json)> Check(Guid id, object body) => admin.PostJsonAsync($"/api/app/user-permission-check/check?userId={id}", body);
+        Task<(int Status, JToken Json)> Check(Guid id, object body, HttpClient caller = null)
+            => (caller ?? admin).PostJsonAsync($"/api/app/user-permission-check/check?userId={id}", body);
 
         var (status, json) = await Check(userId, names);
         Assert.Equal(200, status);
@@ -66,16 +67,13 @@ public class PermissionTests(ManagementFactory factory)
         var tooMany = await Check(userId, Enumerable.Range(0, 51).Select(i => "P" + i));
         Assert.Equal(403, tooMany.Status);
         Assert.Contains("At most 50", (string)tooMany.Json["error"]!["message"]);
-        var clerk = factory.Client(userId.ToString(), tenant.ToString());
-        Assert.Equal(403, (await clerk.PostJsonAsync($"/api/app/user-permission-check/check?userId={userId}", names)).Status);
+        Assert.Equal(403, (await Check(userId, names, factory.Client(userId.ToString(), tenant.ToString()))).Status);
 
         await factory.InTenantAsync(null, sp => sp.GetRequiredService<IPermissionManager>()
             .SetAsync("Management.Internal.CheckUserPermissions", "C", "Melteria_DicomEngine", true).ContinueWith(_ => 0));
-        Task<(int Status, JToken Json)> AsClient(string client)
-            => factory.Client(null, tenant.ToString(), client).PostJsonAsync($"/api/app/user-permission-check/check?userId={userId}", names);
-        var engine = await AsClient("Melteria_DicomEngine");
+        var engine = await Check(userId, names, factory.Client(null, tenant.ToString(), "Melteria_DicomEngine"));
         Assert.Equal((200, true), (engine.Status, (bool)engine.Json["Management.UserPin.Reset"]!));
-        Assert.Equal(403, (await AsClient("Melteria_Other")).Status);
+        Assert.Equal(403, (await Check(userId, names, factory.Client(null, tenant.ToString(), "Melteria_Other"))).Status);
     }
 }
 
