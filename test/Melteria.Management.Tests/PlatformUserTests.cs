@@ -140,5 +140,8 @@ public class PlatformUserTests(ManagementFactory factory)
     }
 
     private static IEnumerable<string> Groups(JToken value)
-        => value["items"].Select(g => $"{g["branchName"]} {string.Join(",", g["roles"].Values<string>())} {g["active"]}");
+    {
+        Assert.Equal(value["items"].Count(), (int)value["totalCount"]);
+        return value["items"].Select(g => $"{g["branchName"]} {string.Join(",", g["roles"].Values<string>())} {g["active"]}");
+    }
 }

@@ -262,10 +262,11 @@ namespace Melteria.Management.PlatformUser
         {
             var platformUser = (await PlatformUserManager.GetAsync(id)).Value;
 
+            var items = platformUser.UserBranchRoles.ToPlatformUserBranchRolesListDto();
             var paginationResult = new PagedResultDto<PlatformUserBranchRolesDto>
             {
-                Items = platformUser.UserBranchRoles.ToPlatformUserBranchRolesListDto(),
-                TotalCount = platformUser.UserBranchRoles.Count
+                Items = items,
+                TotalCount = items.Count
             };
 
             return FluentResults.Result.Ok(paginationResult).ToResultDto<PagedResultDto<PlatformUserBranchRolesDto>>();
@@ -278,10 +279,11 @@ namespace Melteria.Management.PlatformUser
             if(platformUser == null)
                 throw new UserFriendlyException(L["ErrorCode:Management:414", "PlatformUserEntity", "UserId"], logLevel: LogLevel.Warning);
 
+            var items = platformUser.UserBranchRoles.Where(x=>x.Active).ToList().ToPlatformUserBranchRolesListDto();
             var paginationResult = new PagedResultDto<PlatformUserBranchRolesDto>
             {
-                Items = platformUser.UserBranchRoles.Where(x=>x.Active).ToList().ToPlatformUserBranchRolesListDto(),
-                TotalCount = platformUser.UserBranchRoles.Count
+                Items = items,
+                TotalCount = items.Count
             };
 
             return FluentResults.Result.Ok(paginationResult).ToResultDto<PagedResultDto<PlatformUserBranchRolesDto>>();
