@@ -71,6 +71,7 @@ public static class ManagementDbContextModelCreatingExtensions
             b.Property(x => x.UserName).HasMaxLength(IdentityUserConsts.MaxUserNameLength);
             b.Property(x => x.Email).HasMaxLength(IdentityUserConsts.MaxEmailLength);
             b.Property(x => x.PhoneNumber).HasMaxLength(IdentityUserConsts.MaxPhoneNumberLength);
+            b.Ignore(x => x.Password);
             b.HasIndex(x => x.UserId);
             b.OwnsMany(x => x.UserBranchRoles, r =>
             {

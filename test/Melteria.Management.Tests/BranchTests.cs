@@ -75,6 +75,10 @@ public class BranchTests(ManagementFactory factory)
         await http.PutJsonAsync($"{Url}/{known}", new { code = "P1", name = "Pacs One", isActive = false });
         await Publish("PacsBranchUpdatedEto", known, "P1b", "Renamed");
         await Publish("PacsBranchUpdatedEto", unknown, "P2", "Pacs Two");
+        await Publish("PacsBranchCreatedEto", Guid.NewGuid(), "P2", "Taken");
+        await Publish("PacsBranchUpdatedEto", Guid.NewGuid(), "P2", "Taken");
+        await Publish("PacsBranchUpdatedEto", known, "P2", "Taken");
+        Assert.Equal(3, factory.Errors.Count(e => e.Contains("Branch already exists: Code: P2")));
         Assert.Equal(["P1b Renamed False", "P2 Pacs Two True"], await List("?sorting=code"));
 
         await Publish("PacsBranchDeletedEventEto", known);

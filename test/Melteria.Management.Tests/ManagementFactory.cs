@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
@@ -34,6 +35,7 @@ public class ManagementFactory : WebApplicationFactory<Program>
         $"Host=localhost;Port=5432;Database=melteria_test_{Guid.NewGuid():N};Username=postgres;Password=postgres";
 
     public ConcurrentQueue<MailMessage> Emails { get; } = new();
+    public ConcurrentQueue<string> Errors { get; } = new();
     public Dictionary<string, string> Settings { get; } = new();
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
@@ -43,6 +45,7 @@ public class ManagementFactory : WebApplicationFactory<Program>
         {
             builder.UseSetting(key, value);
         }
+        builder.ConfigureLogging(logging => logging.AddProvider(new ErrorRecorder(Errors)));
         builder.ConfigureTestServices(services =>
         {
             services.AddSingleton<IEmailSender>(new EmailRecorder(Emails));
@@ -118,6 +121,20 @@ public class EmailRecorder(ConcurrentQueue<MailMessage> emails) : IEmailSender
     {
         emails.Enqueue(mail);
         return Task.CompletedTask;
+    }
+}
+
+/// <summary>Records the messages that the program logs as errors or worse.</summary>
+public class ErrorRecorder(ConcurrentQueue<string> errors) : ILoggerProvider, ILogger
+{
+    public ILogger CreateLogger(string categoryName) => this;
+    public IDisposable BeginScope<TState>(TState state) where TState : notnull => null;
+    public bool IsEnabled(LogLevel logLevel) => logLevel >= LogLevel.Error;
+    public void Dispose() { }
+
+    public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
+    {
+        if (IsEnabled(logLevel)) errors.Enqueue(formatter(state, exception));
     }
 }
 

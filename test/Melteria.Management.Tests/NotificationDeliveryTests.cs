@@ -28,7 +28,7 @@ public class NotificationDeliveryTests(NotificationFactory factory)
     public async Task Email_is_sent_rendered_with_short_links_and_the_notification_marked_read()
     {
         var (tenant, http, user) = await ArrangeAsync("mail1", (1, 0, true));
-        await http.TemplateAsync("T.Send", 1, "Hi {UserFullName} http://a.example/r/r1 http://a.example/ScheduledReports/Open/r2 http://a.example/x#f http://a.example/noshort");
+        await http.TemplateAsync("T.Send", 1, "Hi {UserFullName} http://a.example/r/r1, http://a.example/ScheduledReports/Open/r2 http://a.example/x#f http://a.example/noshort http://a.example/down.");
         NotificationFactory.Requests.Clear();
 
         await http.DispatchAsync(tenant, "T.Send", new { ConnectedDoctorId = user, Subject = "Report" });
@@ -36,11 +36,11 @@ public class NotificationDeliveryTests(NotificationFactory factory)
 
         var mails = factory.Emails.Where(m => m.To.ToString() == "mail1@x.test").ToList();
         Assert.Equal(["Report", "Notification"], mails.Select(m => m.Subject));
-        Assert.Equal("Hi N mail1 https://sho.rt/r1 http://a.example/ScheduledReports/Open/r2 http://a.example/x#f http://a.example/noshort", mails[0].Body);
+        Assert.Equal("Hi N mail1 https://sho.rt/r1, http://a.example/ScheduledReports/Open/r2 http://a.example/x#f http://a.example/noshort http://a.example/down.", mails[0].Body);
         var request = HttpUtility.ParseQueryString(NotificationFactory.Requests.First().Query);
         Assert.Equal(("shorturl", "http://a.example/r/r1"), (request["action"], request["url"]));
         Assert.Equal(Convert.ToHexStringLower(MD5.HashData(Encoding.ASCII.GetBytes(request["timestamp"] + "tok"))), request["signature"]);
-        Assert.Equal(4, NotificationFactory.Requests.Count); // r1 and noshort, twice; the others never go to YOURLS
+        Assert.Equal(6, NotificationFactory.Requests.Count); // r1, noshort and down, twice; the others never go to YOURLS
         Assert.All(await StoredAsync(tenant, sp => sp.GetRequiredService<IRepository<Stored.UserNotification, Guid>>().GetListAsync()),
             n => Assert.Equal(UserNotificationState.Read, n.State));
     }
@@ -51,14 +51,14 @@ public class NotificationDeliveryTests(NotificationFactory factory)
         var url = NotificationFactory.Url;
         foreach (var (provider, link, test, expected) in new[]
         {
-            ("victorylink", url, "false", "/KannelSending/service.asmx/SendSMS?UserName=us&Password=pw&SMSText=Sms%20sms1%20https%3A%2F%2Fsho.rt%2Fs1&SMSLang=A&SMSSender=Mel&SMSReceiver=0100&"),
-            ("epush", url + "/epush?u={0}&p={1}&t={2}&s={3}&r={4}", "true", "/epush?u=us&p=pw&t=Sms%20sms1%20https%3A%2F%2Fsho.rt%2Fs1&s=Mel&r=0999"),
+            ("victorylink", url, "false", "/KannelSending/service.asmx/SendSMS?UserName=us&Password=p%26w&SMSText=Sms%20sms1%20https%3A%2F%2Fsho.rt%2Fs1&SMSLang=A&SMSSender=Mel&SMSReceiver=0100&"),
+            ("epush", url + "/epush?u={0}&p={1}&t={2}&s={3}&r={4}", "true", "/epush?u=us&p=p%26w&t=Sms%20sms1%20https%3A%2F%2Fsho.rt%2Fs1&s=Mel&r=0999"),
             ("external", url, "false", "/api/sms/send {\"phoneNumber\":\"0100\",\"messageText\":\"Sms sms1 https://sho.rt/s1\"}")
         })
         {
             var (tenant, http, user) = await ArrangeAsync("sms1", (2, 1, true), (3, 1, true));
             await factory.SetAsync(tenant, ("SMS.SMSProvider", provider), ("SMS.SMSProviderLink", link), ("SMS.SMSProviderUserName", "us"),
-                ("SMS.SMSProviderPassword", "pw"), ("SMS.SMSProviderSender", "Mel"), ("SMS.SMSTestMode", test), ("SMS.SMSTestNumber", "0999"));
+                ("SMS.SMSProviderPassword", "p&w"), ("SMS.SMSProviderSender", "Mel"), ("SMS.SMSTestMode", test), ("SMS.SMSTestNumber", "0999"));
             await http.TemplateAsync("T.Send", 2, "Sms {UserName} http://a.example/r/s1");
             await http.TemplateAsync("T.Send", 3, "Wa {UserName} http://a.example/r/w1");
             NotificationFactory.Requests.Clear();

@@ -44,6 +44,7 @@ public class PlatformUserTests(ManagementFactory factory)
         await Create(User("cat"));
         var (id, userId) = ((string)ann["id"], (Guid)ann["userId"]);
         Assert.Equal(["ann", "bob", "cat"], factory.Events<SendCreatePlatformUser>().Where(e => e.TenantId == t).Select(e => e.UserName).Order());
+        Assert.All(factory.Events<SendCreatePlatformUser>(), e => Assert.Null(e.Password));
         Assert.Equal(["ann"], await Names("?isActive=true&sorting=userName desc&skipCount=1&maxResultCount=5"));
         Assert.Equal(2, (int)(await Get("?isActive=true&maxResultCount=1"))["totalCount"]);
         Assert.False((await Users(m => m.GetByIdAsync(userId))).LockoutEnabled);
@@ -51,7 +52,8 @@ public class PlatformUserTests(ManagementFactory factory)
         var edit = await Get($"/{id}/update-platform-user");
         (edit["email"], edit["name"]) = ("ann2@m.io", "Anna");
         Assert.Equal("Anna", (string)(await http.PutJsonAsync($"{Url}/{id}/platform-user", edit)).Json["value"]["name"]);
-        Assert.Equal("ann2@m.io", factory.Events<SendUpdatePlatformUser>().Single(e => e.TenantId == t).Email);
+        var updated = factory.Events<SendUpdatePlatformUser>().Single(e => e.TenantId == t);
+        Assert.Equal(("ann2@m.io", null), (updated.Email, updated.Password)); // the password is neither stored nor sent
         var identity = await Users(m => m.GetByIdAsync(userId));
         Assert.Equal(("ann2@m.io", "Anna"), (identity.Email, identity.Name));
 

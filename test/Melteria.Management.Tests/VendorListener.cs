@@ -8,7 +8,7 @@ using Volo.Abp.SettingManagement;
 namespace Melteria.Management.Tests;
 
 /// <summary>The program with YOURLS at a local listener that also stands in for the SMS gateways and the WhatsApp
-/// Evolution API: it records each request and answers a short link, the instance's state or "reply:" + path.</summary>
+/// Evolution API: it records each request and answers a short link (an error page for a link with "down"), the instance's state or "reply:" + path.</summary>
 public class NotificationFactory : ManagementFactory
 {
     public static ConcurrentQueue<(string Path, string Query, string Body)> Requests { get; } = new();
@@ -30,8 +30,10 @@ public class NotificationFactory : ManagementFactory
         {
             var (path, query) = (context.Request.Path.Value!, context.Request.Query);
             Requests.Enqueue((path, context.Request.QueryString.Value, await new StreamReader(context.Request.Body).ReadToEndAsync()));
+            var down = query["url"].ToString().Contains("down");
+            context.Response.StatusCode = down ? 502 : 200;
             await context.Response.WriteAsync(
-                path == "/yourls-api.php" ? (query["url"].ToString().Contains("noshort") ? "{}"
+                path == "/yourls-api.php" ? (query["url"].ToString().Contains("noshort") ? "{}" : down ? "<html>Bad Gateway</html>"
                     : new JObject { ["shorturl"] = "https://sho.rt/" + new Uri(query["url"]!).Segments[^1] }.ToString())
                 : path.StartsWith("/instance/connectionState/") ? $"{{\"instance\":{{\"state\":\"{States.GetValueOrDefault(path[26..], "open")}\"}}}}"
                 : "reply:" + path);

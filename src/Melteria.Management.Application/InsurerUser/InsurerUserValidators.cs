@@ -9,8 +9,8 @@ public sealed class CreateInsurerUserDtoValidator : AbstractValidator<CreateInsu
     public CreateInsurerUserDtoValidator(IStringLocalizer<ManagementResource> localizer)
     {
         RuleFor(x => x.ProviderId).NotEmpty().WithMessage(localizer["ErrorCode:Management:412", "ProviderId", "InsurerUser"]);
-        RuleFor(x => x.UserName).NotEmpty().MaximumLength(256).WithMessage(localizer["ErrorCode:Management:412", "UserName", "InsurerUser"]);
-        RuleFor(x => x.Name).NotEmpty().MaximumLength(256).WithMessage(localizer["ErrorCode:Management:412", "Name", "InsurerUser"]);
+        RuleFor(x => x.UserName).NotEmpty().WithMessage(localizer["ErrorCode:Management:412", "UserName", "InsurerUser"]).MaximumLength(256);
+        RuleFor(x => x.Name).NotEmpty().WithMessage(localizer["ErrorCode:Management:412", "Name", "InsurerUser"]).MaximumLength(256);
         RuleFor(x => x.Password).NotEmpty().WithMessage(localizer["ErrorCode:Management:412", "Password", "InsurerUser"]);
         RuleFor(x => x.Email).MaximumLength(256);
     }
@@ -20,7 +20,7 @@ public sealed class UpdateInsurerUserDtoValidator : AbstractValidator<UpdateInsu
 {
     public UpdateInsurerUserDtoValidator(IStringLocalizer<ManagementResource> localizer)
     {
-        RuleFor(x => x.Name).NotEmpty().MaximumLength(256).WithMessage(localizer["ErrorCode:Management:412", "Name", "InsurerUser"]);
+        RuleFor(x => x.Name).NotEmpty().WithMessage(localizer["ErrorCode:Management:412", "Name", "InsurerUser"]).MaximumLength(256);
         RuleFor(x => x.Email).MaximumLength(256);
     }
 }

@@ -53,7 +53,7 @@ public class MailNotificationHandler :
 
         using (CurrentTenant.Change(eventData.TenantId))
         {
-            var regex = new Regex(@"\bhttps?:\/\/[^\s()<>]+(?:\([\w\d]+\)|([^[\s\p{P}]\s]|))");
+            var regex = new Regex(@"\bhttps?:\/\/[^\s()<>]+(?:\([\w\d]+\)|([^\s\p{P}]|\/))");
 
             var urls = regex.Matches(eventData.Data.Content).Select(match => match.Value).ToList();
 

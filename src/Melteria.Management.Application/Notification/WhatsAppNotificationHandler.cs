@@ -83,7 +83,7 @@ public class WhatsAppNotificationHandler :
             return text;
         }
 
-        var regex = new Regex(@"\bhttps?:\/\/[^\s()<>]+(?:\([\w\d]+\)|([^[\s\p{P}]\s]|))");
+        var regex = new Regex(@"\bhttps?:\/\/[^\s()<>]+(?:\([\w\d]+\)|([^\s\p{P}]|\/))");
 
         var urls = regex.Matches(text).Select(match => match.Value).Distinct().ToList();
 

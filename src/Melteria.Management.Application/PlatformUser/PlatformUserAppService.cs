@@ -74,8 +74,8 @@ namespace Melteria.Management.PlatformUser
 
             var roles = await IdentityRoleAppService.GetListAsync(new GetIdentityRolesInput() { Filter="platformuser"});
             string roleName;
-            if (roles.Items.Count > 0)
-                roleName = roles.Items.FirstOrDefault()?.Name;
+            if (roles.Items.Any(x => x.Name == "platformuser"))
+                roleName = "platformuser";
             else
             {
                 var roleResult = await IdentityRoleAppService.CreateAsync(new IdentityRoleCreateDto() { Name= "platformuser", IsDefault =false, IsPublic = true });
@@ -123,7 +123,6 @@ namespace Melteria.Management.PlatformUser
                 Email = input.Email,
                 IsActive = input.IsActive,
                 IdentityNumber = input.IdentityNumber,
-                Password = input.Password,
                 PhoneNumber = input.PhoneNumber,
                 LockoutEnabled = input.LockoutEnabled,
                 Name = input.Name,
@@ -243,6 +242,10 @@ namespace Melteria.Management.PlatformUser
             if (platformUserDeleteResult.IsSuccess)
             {
                 await IdentityUserAppService.DeleteAsync(entity.UserId);
+            }
+            else
+            {
+                return platformUserDeleteResult.ToResultDto();
             }
             await DistributedEventBus.PublishAsync(new shared.PlatformUsers.SendDeletePlatformUser
             {

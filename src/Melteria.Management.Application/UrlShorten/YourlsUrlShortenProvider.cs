@@ -66,7 +66,15 @@ public class YourlsUrlShortenProvider : IUrlShorten, ITransientDependency
 
     private string GetJsonValue(string json, string property)
     {
-        var openWith = ((JsonConvert.DeserializeObject<Dictionary<string, object>>(json)) ?? new Dictionary<string, object>());
+        Dictionary<string, object> openWith;
+        try
+        {
+            openWith = ((JsonConvert.DeserializeObject<Dictionary<string, object>>(json)) ?? new Dictionary<string, object>());
+        }
+        catch (JsonException)
+        {
+            return null; // not JSON (an error page): the caller keeps the original URL
+        }
 
         foreach (var item in openWith)
         {

@@ -34,7 +34,7 @@ public class VlSmsSender : SmsSenderBase<VictoryLinkConfiguration>, ITransientDe
         Configuration.TestingMode = await _settingProvider.GetAsync<bool>("SMS.SMSTestMode", true);
         Configuration.TestNumber = (await _settingProvider.GetOrNullAsync("SMS.SMSTestNumber")) ?? Configuration.TestNumber;
 
-       var urlPattern = new Regex(@"\bhttps?:\/\/[^\s()<>]+(?:\([\w\d]+\)|([^[\s\p{P}]\s]|))");
+       var urlPattern = new Regex(@"\bhttps?:\/\/[^\s()<>]+(?:\([\w\d]+\)|([^\s\p{P}]|\/))");
         List<string> urls = urlPattern.Matches(smsMessage.Text).Select(match => match.Value).ToList();
         string messgeText = smsMessage.Text;
 
@@ -44,7 +44,7 @@ public class VlSmsSender : SmsSenderBase<VictoryLinkConfiguration>, ITransientDe
             messgeText = messgeText.Replace(url, shortUrl);
         }
 
-        var getUrl = $"KannelSending/service.asmx/SendSMS?UserName={Configuration.UserId}&Password={Configuration.Password}&SMSText={System.Uri.EscapeDataString(messgeText)}&SMSLang=A&SMSSender={Configuration.Sender}&SMSReceiver={(Configuration.TestingMode ? Configuration.TestNumber : smsMessage.PhoneNumber)}&";
+        var getUrl = $"KannelSending/service.asmx/SendSMS?UserName={System.Uri.EscapeDataString(Configuration.UserId)}&Password={System.Uri.EscapeDataString(Configuration.Password)}&SMSText={System.Uri.EscapeDataString(messgeText)}&SMSLang=A&SMSSender={System.Uri.EscapeDataString(Configuration.Sender)}&SMSReceiver={System.Uri.EscapeDataString(Configuration.TestingMode ? Configuration.TestNumber : smsMessage.PhoneNumber)}&";
 
         var client = HttpClientFactory.CreateClient();
         client.BaseAddress = new System.Uri(Configuration.Url);

@@ -18,6 +18,7 @@ public class PlatformUserEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
     public virtual string UserName { get; protected set; }
     public virtual string? Email { get; protected set; }
 
+    /// <summary>Carried in memory from creation only; never stored (the identity user holds its hash).</summary>
     public virtual string? Password { get; protected set; }
 
     public virtual string? PhoneNumber { get; protected set; }

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Volo.Abp;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.EventBus.Distributed;
@@ -54,6 +55,10 @@ namespace Melteria.Management.EventHandlers.Branch
                             {
                                 Logger.LogInformation("Branch Created Successfully, Servive: {service}, Method: {method}", nameof(PacsBranchUpdatedEventHandler), nameof(HandleEventAsync));
                             } 
+                            else
+                            {
+                                throw new AbpException(string.Join(", ", createResult.Errors.Select(x => x.Message)));
+                            }
                         }
                         else
                         {
@@ -64,6 +69,10 @@ namespace Melteria.Management.EventHandlers.Branch
                             if (updateResult.IsSuccess)
                             {
                                 Logger.LogInformation("Branch Updated Successfully, Servive: {service}, Method: {method}", nameof(PacsBranchUpdatedEventHandler), nameof(HandleEventAsync));
+                            }
+                            else
+                            {
+                                throw new AbpException(string.Join(", ", updateResult.Errors.Select(x => x.Message)));
                             }
                         }
 

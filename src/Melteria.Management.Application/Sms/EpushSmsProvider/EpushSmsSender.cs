@@ -33,7 +33,7 @@ public class EpushSmsSender : SmsSenderBase<Melteria.Management.EpushSmsProvider
         Configuration.TestingMode = await _settingProvider.GetAsync<bool>("SMS.SMSTestMode", true);
         Configuration.TestNumber = (await _settingProvider.GetOrNullAsync("SMS.SMSTestNumber")) ?? Configuration.TestNumber;
 
-       var urlPattern = new Regex(@"\bhttps?:\/\/[^\s()<>]+(?:\([\w\d]+\)|([^[\s\p{P}]\s]|))");
+       var urlPattern = new Regex(@"\bhttps?:\/\/[^\s()<>]+(?:\([\w\d]+\)|([^\s\p{P}]|\/))");
         List<string> urls = urlPattern.Matches(smsMessage.Text).Select(match => match.Value).ToList();
         string messgeText = smsMessage.Text;
 
@@ -43,7 +43,7 @@ public class EpushSmsSender : SmsSenderBase<Melteria.Management.EpushSmsProvider
             messgeText = messgeText.Replace(url, shortUrl);
         }
 
-        var getUrl = string.Format(Configuration.Url, Configuration.UserId, Configuration.Password, System.Uri.EscapeDataString(messgeText), Configuration.Sender, Configuration.TestingMode ? Configuration.TestNumber : smsMessage.PhoneNumber);
+        var getUrl = string.Format(Configuration.Url, System.Uri.EscapeDataString(Configuration.UserId), System.Uri.EscapeDataString(Configuration.Password), System.Uri.EscapeDataString(messgeText), System.Uri.EscapeDataString(Configuration.Sender), System.Uri.EscapeDataString(Configuration.TestingMode ? Configuration.TestNumber : smsMessage.PhoneNumber));
         var client = HttpClientFactory.CreateClient();
         var response = await client.GetAsync(getUrl);
 

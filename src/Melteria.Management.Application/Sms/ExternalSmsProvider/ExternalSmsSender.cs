@@ -36,7 +36,7 @@ namespace Melteria.Management.Sms.ExternalSmsProvider
                 throw new InvalidOperationException("SMS Provider Link is not configured for external SMS service.");
             }
 
-            var urlPattern = new Regex(@"\bhttps?:\/\/[^\s()<>]+(?:\([\w\d]+\)|([^[\s\p{P}]\s]|))");
+            var urlPattern = new Regex(@"\bhttps?:\/\/[^\s()<>]+(?:\([\w\d]+\)|([^\s\p{P}]|\/))");
             List<string>? urls = urlPattern.Matches(smsMessage.Text)
                                        .Select(match => match.Value)
                                        .ToList();

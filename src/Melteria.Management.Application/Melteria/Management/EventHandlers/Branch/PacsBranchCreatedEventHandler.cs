@@ -3,7 +3,9 @@ using Melteria.Management.EventArgs;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
+using Volo.Abp;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.Uow;
@@ -51,6 +53,10 @@ public class PacsBranchCreatedEventHandler
                     if (result.IsSuccess)
                     {
                         Logger.LogInformation("Branch Created Successfully, Servive: {service}, Method: {method}", nameof(PacsBranchCreatedEventHandler), "HandleEventAsync");
+                    }
+                    else
+                    {
+                        throw new AbpException(string.Join(", ", result.Errors.Select(x => x.Message)));
                     }
                     await uow.CompleteAsync();
                 }
