@@ -9,14 +9,14 @@ public sealed class CreateUpdateBranchDtoValidator : AbstractValidator<CreateUpd
     {
         RuleFor(c => c.Code)
             .NotEmpty()
-            .WithMessage(localizer["ErrorCode:Management:412", "Code", "Branch"])
+            .WithMessage(localizer[ManagementDomainErrorCodes.CannotBeEmpty, "Code", "Branch"])
              .WithName("Code");
 
 
 
         RuleFor(c => c.Name)
 .NotEmpty()
-.WithMessage(localizer["ErrorCode:Management:412", "Name", "Branch"])
+.WithMessage(localizer[ManagementDomainErrorCodes.CannotBeEmpty, "Name", "Branch"])
 .WithName("Name");
 
 

@@ -8,10 +8,10 @@ public sealed class CreateInsurerUserDtoValidator : AbstractValidator<CreateInsu
 {
     public CreateInsurerUserDtoValidator(IStringLocalizer<ManagementResource> localizer)
     {
-        RuleFor(x => x.ProviderId).NotEmpty().WithMessage(localizer["ErrorCode:Management:412", "ProviderId", "InsurerUser"]);
-        RuleFor(x => x.UserName).NotEmpty().WithMessage(localizer["ErrorCode:Management:412", "UserName", "InsurerUser"]).MaximumLength(256);
-        RuleFor(x => x.Name).NotEmpty().WithMessage(localizer["ErrorCode:Management:412", "Name", "InsurerUser"]).MaximumLength(256);
-        RuleFor(x => x.Password).NotEmpty().WithMessage(localizer["ErrorCode:Management:412", "Password", "InsurerUser"]);
+        RuleFor(x => x.ProviderId).NotEmpty().WithMessage(localizer[ManagementDomainErrorCodes.CannotBeEmpty, "ProviderId", "InsurerUser"]);
+        RuleFor(x => x.UserName).NotEmpty().WithMessage(localizer[ManagementDomainErrorCodes.CannotBeEmpty, "UserName", "InsurerUser"]).MaximumLength(256);
+        RuleFor(x => x.Name).NotEmpty().WithMessage(localizer[ManagementDomainErrorCodes.CannotBeEmpty, "Name", "InsurerUser"]).MaximumLength(256);
+        RuleFor(x => x.Password).NotEmpty().WithMessage(localizer[ManagementDomainErrorCodes.CannotBeEmpty, "Password", "InsurerUser"]);
         RuleFor(x => x.Email).MaximumLength(256);
     }
 }
@@ -20,7 +20,7 @@ public sealed class UpdateInsurerUserDtoValidator : AbstractValidator<UpdateInsu
 {
     public UpdateInsurerUserDtoValidator(IStringLocalizer<ManagementResource> localizer)
     {
-        RuleFor(x => x.Name).NotEmpty().WithMessage(localizer["ErrorCode:Management:412", "Name", "InsurerUser"]).MaximumLength(256);
+        RuleFor(x => x.Name).NotEmpty().WithMessage(localizer[ManagementDomainErrorCodes.CannotBeEmpty, "Name", "InsurerUser"]).MaximumLength(256);
         RuleFor(x => x.Email).MaximumLength(256);
     }
 }

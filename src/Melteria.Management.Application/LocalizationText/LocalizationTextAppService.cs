@@ -49,7 +49,7 @@ public class LocalizationTextAppService : ManagementAppService, ILocalizationTex
             .FirstOrDefault(x => x.Key == input.Key);
         if (row == null)
         {
-            return Result.Fail<LocalizationTextDto>(L["ErrorCode:Management:414", "LocalizationText", input.Key].Value).ToResultDto();
+            return Result.Fail<LocalizationTextDto>(L[ManagementDomainErrorCodes.NotFound, "LocalizationText", input.Key].Value).ToResultDto();
         }
 
         return Result.Ok(row).ToResultDto();

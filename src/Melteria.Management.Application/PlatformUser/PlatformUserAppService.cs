@@ -66,11 +66,11 @@ namespace Melteria.Management.PlatformUser
                 return FluentResults.Result.Fail<PlatformUserDto>(Localizer["PlatformUsers:NorValidPhoneNumber"]).ToResultDto<PlatformUserDto>();
             var userbyusername = await IdentityUserAppService.FindByUsernameAsync(input.UserName);
             if (userbyusername != null)
-                throw new UserFriendlyException(Localizer["ErrorCode:Management:410", "User", "Username: " + input.UserName], "ErrorCode:Management:410", logLevel: LogLevel.Warning);
+                throw new UserFriendlyException(Localizer[ManagementDomainErrorCodes.AlreadyExists, "User", "Username: " + input.UserName], ManagementDomainErrorCodes.AlreadyExists, logLevel: LogLevel.Warning);
 
             var userbyemail = await IdentityUserAppService.FindByEmailAsync(input.Email);
             if (userbyemail != null)
-                throw new UserFriendlyException(Localizer["ErrorCode:Management:410", "User", "Email: " + input.Email], "ErrorCode:Management:410", logLevel: LogLevel.Warning);
+                throw new UserFriendlyException(Localizer[ManagementDomainErrorCodes.AlreadyExists, "User", "Email: " + input.Email], ManagementDomainErrorCodes.AlreadyExists, logLevel: LogLevel.Warning);
 
             var roles = await IdentityRoleAppService.GetListAsync(new GetIdentityRolesInput() { Filter="platformuser"});
             string roleName;
@@ -175,13 +175,13 @@ namespace Melteria.Management.PlatformUser
             var entity = (await PlatformUserManager.GetAsync(id)).Value;       
             var user = await IdentityUserAppService.GetAsync(entity.UserId);
             if (user == null)
-                throw new UserFriendlyException(Localizer["ErrorCode:Management:414", "User", "Id: " + input.UserId.ToString()], "ErrorCode:Management:414", logLevel: LogLevel.Warning);
+                throw new UserFriendlyException(Localizer[ManagementDomainErrorCodes.NotFound, "User", "Id: " + input.UserId.ToString()], ManagementDomainErrorCodes.NotFound, logLevel: LogLevel.Warning);
             var userbyemail= await IdentityUserAppService.FindByEmailAsync(input.Email);
             if (userbyemail!=null && userbyemail.Id!=entity.UserId)
-                throw new UserFriendlyException(Localizer["ErrorCode:Management:410", "User", "Email: " + input.Email], "ErrorCode:Management:410", logLevel: LogLevel.Warning);
+                throw new UserFriendlyException(Localizer[ManagementDomainErrorCodes.AlreadyExists, "User", "Email: " + input.Email], ManagementDomainErrorCodes.AlreadyExists, logLevel: LogLevel.Warning);
             var userbyusername = await IdentityUserAppService.FindByUsernameAsync(input.UserName);
             if (userbyusername != null && userbyusername.Id != entity.UserId)
-                throw new UserFriendlyException(Localizer["ErrorCode:Management:410", "User", "Username: " + input.UserName], "ErrorCode:Management:410", logLevel: LogLevel.Warning);
+                throw new UserFriendlyException(Localizer[ManagementDomainErrorCodes.AlreadyExists, "User", "Username: " + input.UserName], ManagementDomainErrorCodes.AlreadyExists, logLevel: LogLevel.Warning);
             var userResult = await IdentityUserAppService.UpdateAsync(user.Id, new IdentityUserUpdateDto
             {
                 UserName = input.UserName,
@@ -234,8 +234,8 @@ namespace Melteria.Management.PlatformUser
             var entity=(await PlatformUserManager.GetAsync(id)).Value;
             if(entity == null)
             {
-                throw new BusinessException("ErrorCode:Management:414",
-                    Localizer["ErrorCode:Management:414", "PlatformUser", id], logLevel: LogLevel.Warning);
+                throw new BusinessException(ManagementDomainErrorCodes.NotFound,
+                    Localizer[ManagementDomainErrorCodes.NotFound, "PlatformUser", id], logLevel: LogLevel.Warning);
             }
             
             var platformUserDeleteResult = await PlatformUserManager.DeleteAsync(id);
@@ -280,7 +280,7 @@ namespace Melteria.Management.PlatformUser
             
             var platformUser = (await PlatformUserManager.GetPlatformUserByUserIdAsync(id)).Value;
             if(platformUser == null)
-                throw new UserFriendlyException(L["ErrorCode:Management:414", "PlatformUserEntity", "UserId"], logLevel: LogLevel.Warning);
+                throw new UserFriendlyException(L[ManagementDomainErrorCodes.NotFound, "PlatformUserEntity", "UserId"], logLevel: LogLevel.Warning);
 
             var items = platformUser.UserBranchRoles.Where(x=>x.Active).ToList().ToPlatformUserBranchRolesListDto();
             var paginationResult = new PagedResultDto<PlatformUserBranchRolesDto>
@@ -296,7 +296,7 @@ namespace Melteria.Management.PlatformUser
         {
             var platformUser = (await PlatformUserManager.GetPlatformUserByUserIdAsync(userId)).Value;
             if (platformUser == null)
-                throw new UserFriendlyException(L["ErrorCode:Management:414", "PlatformUserEntity", "UserId"], logLevel: LogLevel.Warning);
+                throw new UserFriendlyException(L[ManagementDomainErrorCodes.NotFound, "PlatformUserEntity", "UserId"], logLevel: LogLevel.Warning);
 
             var defaultBranchRoles = platformUser.UserBranchRoles.Where(x => x.Default).Select(x=>x.RoleName).ToList();
 
