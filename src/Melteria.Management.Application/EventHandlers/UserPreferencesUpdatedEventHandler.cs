@@ -19,19 +19,19 @@ public class UserPreferencesUpdatedEventHandler
     private readonly ICurrentPrincipalAccessor CurrentPrincipalAccessor;
     private readonly ICurrentTenant CurrentTenant;
     private readonly IAbpLazyServiceProvider LazyServiceProvider;
-    private readonly ISettingsAppService SettingManager;
+    private readonly ISettingsAppService SettingAppService;
     private ILogger<UserPreferencesUpdatedEventHandler> Logger { get; set; }
     public UserPreferencesUpdatedEventHandler(
         ICurrentTenant currentTenant, 
         ICurrentPrincipalAccessor currentPrincipalAccessor,
         IAbpLazyServiceProvider lazyServiceProvider,
-        ISettingsAppService settingManager,
+        ISettingsAppService settingAppService,
         ILogger<UserPreferencesUpdatedEventHandler> logger)
     {
         CurrentTenant = currentTenant;
         CurrentPrincipalAccessor = currentPrincipalAccessor;
         LazyServiceProvider = lazyServiceProvider;
-        SettingManager = settingManager;
+        SettingAppService = settingAppService;
         Logger = logger;
     }
 
@@ -45,7 +45,7 @@ public class UserPreferencesUpdatedEventHandler
             {
                 Logger.LogInformation("UserPreferencesUpdatedEventHandler Begin, Service : {service}, Method : {method}", nameof(UserPreferencesUpdatedEventHandler), "HandleEventAsync");
 
-                await SettingManager.SetPacsUserPreferencesAsync(eventData.Preferences);
+                await SettingAppService.SetPacsUserPreferencesAsync(eventData.Preferences);
 
                 Logger.LogInformation("User Preferences Updated Successfully, Servive: {service}, Method: {method}", nameof(UserPreferencesUpdatedEventHandler), "HandleEventAsync");
 

@@ -57,7 +57,7 @@ public class MailNotificationHandler :
 
             var urls = regex.Matches(eventData.Data.Content).Select(match => match.Value).ToList();
 
-            var messgeText = eventData.Data.Content;
+            var messageText = eventData.Data.Content;
 
             foreach (var url in urls)
             {
@@ -68,7 +68,7 @@ public class MailNotificationHandler :
                 }
 
                 var shorten = await UrlShorten.Shorten(url);
-                messgeText = messgeText.Replace(url, shorten);
+                messageText = messageText.Replace(url, shorten);
             }
 
             var subject = 
@@ -80,7 +80,7 @@ public class MailNotificationHandler :
 
             var fromAddress = await SettingProvider.GetOrNullAsync("Abp.Mailing.DefaultFromAddress");
 
-            await EmailSender.SendAsync(new MailMessage(fromAddress, email.ToString(), subject, messgeText), true);
+            await EmailSender.SendAsync(new MailMessage(fromAddress, email.ToString(), subject, messageText), true);
 
             await NotificationStore.UpdateUserNotificationStateAsync(
                  eventData.UserIds.First(),

@@ -69,12 +69,12 @@ public class SmsNotificationHandler :
              );
 
             // Keep the SMS gateway's raw reply on the notification's ExtraProperties.
-            var n = await NotificationRepository.FindAsync(eventData.NotificationId);
+            var notification = await NotificationRepository.FindAsync(eventData.NotificationId);
             if (smsMessage.Properties.TryGetValue("VendorReply", out var vendorReply))
             {
-                n.SetProperty("VendorReply", vendorReply);
+                notification.SetProperty("VendorReply", vendorReply);
             }
-            await NotificationRepository.UpdateAsync(n);
+            await NotificationRepository.UpdateAsync(notification);
         }
     }
 }

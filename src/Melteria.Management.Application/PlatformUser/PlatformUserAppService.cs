@@ -35,7 +35,7 @@ namespace Melteria.Management.PlatformUser
         private readonly IIdentityRoleAppService IdentityRoleAppService;
         private readonly IdentityUserManager IdentityUserManager;
         private readonly ISettingProvider SettingProvider;   
-        #region Consructor
+        #region Constructor
         public PlatformUserAppService(
             IIdentityUserIntegrationService identityUserLookupAppService,
             IStringLocalizer<ManagementResource> localizer, 

@@ -66,17 +66,17 @@ public class YourlsUrlShortenProvider : IUrlShorten, ITransientDependency
 
     private string GetJsonValue(string json, string property)
     {
-        Dictionary<string, object> openWith;
+        Dictionary<string, object> values;
         try
         {
-            openWith = ((JsonConvert.DeserializeObject<Dictionary<string, object>>(json)) ?? new Dictionary<string, object>());
+            values = ((JsonConvert.DeserializeObject<Dictionary<string, object>>(json)) ?? new Dictionary<string, object>());
         }
         catch (JsonException)
         {
             return null; // not JSON (an error page): the caller keeps the original URL
         }
 
-        foreach (var item in openWith)
+        foreach (var item in values)
         {
             if (item.Key == property)
             {

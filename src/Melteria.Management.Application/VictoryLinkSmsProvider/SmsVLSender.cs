@@ -36,15 +36,15 @@ public class VlSmsSender : SmsSenderBase<VictoryLinkConfiguration>, ITransientDe
 
        var urlPattern = new Regex(@"\bhttps?:\/\/[^\s()<>]+(?:\([\w\d]+\)|([^\s\p{P}]|\/))");
         List<string> urls = urlPattern.Matches(smsMessage.Text).Select(match => match.Value).ToList();
-        string messgeText = smsMessage.Text;
+        string messageText = smsMessage.Text;
 
         foreach (var url in urls)
         {
             var shortUrl = await UrlShorten.Shorten(url);
-            messgeText = messgeText.Replace(url, shortUrl);
+            messageText = messageText.Replace(url, shortUrl);
         }
 
-        var getUrl = $"KannelSending/service.asmx/SendSMS?UserName={System.Uri.EscapeDataString(Configuration.UserId)}&Password={System.Uri.EscapeDataString(Configuration.Password)}&SMSText={System.Uri.EscapeDataString(messgeText)}&SMSLang=A&SMSSender={System.Uri.EscapeDataString(Configuration.Sender)}&SMSReceiver={System.Uri.EscapeDataString(Configuration.TestingMode ? Configuration.TestNumber : smsMessage.PhoneNumber)}&";
+        var getUrl = $"KannelSending/service.asmx/SendSMS?UserName={System.Uri.EscapeDataString(Configuration.UserId)}&Password={System.Uri.EscapeDataString(Configuration.Password)}&SMSText={System.Uri.EscapeDataString(messageText)}&SMSLang=A&SMSSender={System.Uri.EscapeDataString(Configuration.Sender)}&SMSReceiver={System.Uri.EscapeDataString(Configuration.TestingMode ? Configuration.TestNumber : smsMessage.PhoneNumber)}&";
 
         var client = HttpClientFactory.CreateClient();
         client.BaseAddress = new System.Uri(Configuration.Url);

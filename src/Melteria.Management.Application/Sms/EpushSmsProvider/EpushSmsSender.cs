@@ -35,15 +35,15 @@ public class EpushSmsSender : SmsSenderBase<Melteria.Management.EpushSmsProvider
 
        var urlPattern = new Regex(@"\bhttps?:\/\/[^\s()<>]+(?:\([\w\d]+\)|([^\s\p{P}]|\/))");
         List<string> urls = urlPattern.Matches(smsMessage.Text).Select(match => match.Value).ToList();
-        string messgeText = smsMessage.Text;
+        string messageText = smsMessage.Text;
 
         foreach (var url in urls)
         {
             var shortUrl = await UrlShorten.Shorten(url);
-            messgeText = messgeText.Replace(url, shortUrl);
+            messageText = messageText.Replace(url, shortUrl);
         }
 
-        var getUrl = string.Format(Configuration.Url, System.Uri.EscapeDataString(Configuration.UserId), System.Uri.EscapeDataString(Configuration.Password), System.Uri.EscapeDataString(messgeText), System.Uri.EscapeDataString(Configuration.Sender), System.Uri.EscapeDataString(Configuration.TestingMode ? Configuration.TestNumber : smsMessage.PhoneNumber));
+        var getUrl = string.Format(Configuration.Url, System.Uri.EscapeDataString(Configuration.UserId), System.Uri.EscapeDataString(Configuration.Password), System.Uri.EscapeDataString(messageText), System.Uri.EscapeDataString(Configuration.Sender), System.Uri.EscapeDataString(Configuration.TestingMode ? Configuration.TestNumber : smsMessage.PhoneNumber));
         var client = HttpClientFactory.CreateClient();
         var response = await client.GetAsync(getUrl);
 

@@ -40,18 +40,18 @@ namespace Melteria.Management.Sms.ExternalSmsProvider
             List<string>? urls = urlPattern.Matches(smsMessage.Text)
                                        .Select(match => match.Value)
                                        .ToList();
-            string messgeText = smsMessage.Text;
+            string messageText = smsMessage.Text;
 
             foreach (var url in urls)
             {
                 var shortUrl = await _urlShorten.Shorten(url);
-                messgeText = messgeText.Replace(url, shortUrl);
+                messageText = messageText.Replace(url, shortUrl);
             }
 
             var payload = new
             {
                 phoneNumber = Configuration.TestingMode ? Configuration.TestNumber : smsMessage.PhoneNumber,
-                messageText = messgeText
+                messageText = messageText
             };
 
             var client = _httpClientFactory.CreateClient("CustomSMSSender");
