@@ -76,7 +76,7 @@ namespace Melteria.Management.Branch
                 return Result.Fail<BranchDto>(result.Errors).ToResultDto();
 
 
-            return Result.Ok((result.ValueOrDefault.ToBranchDto())).ToResultDto();
+            return Result.Ok(result.ValueOrDefault.ToBranchDto()).ToResultDto();
         }
 
         public async Task<ResultDto<BranchDto>> UpdateAsync(Guid id, CreateUpdateBranchDto input)
@@ -87,7 +87,7 @@ namespace Melteria.Management.Branch
             if (result.IsFailed)
                 return Result.Fail<BranchDto>(result.Errors).ToResultDto();
 
-            return Result.Ok((result.ValueOrDefault.ToBranchDto())).ToResultDto();
+            return Result.Ok(result.ValueOrDefault.ToBranchDto()).ToResultDto();
         }
 
         public async Task<ResultDto> DeleteAsync(Guid id)

@@ -17,28 +17,28 @@ namespace Melteria.Management.Dashboard
 {
     public class DashboardAppService : ManagementAppService, IDashboardAppService
     {
-        private readonly IRepository<PatientEntity, System.Guid> _patientRepository;
-        private readonly IRepository<PerformingPhysicianEntity, System.Guid> _physicianRepository;
-        private readonly IRepository<ReferringPhysicianEntity, System.Guid> _referringPhysicianRepository;
-        private readonly IRepository<ServiceEntity, System.Guid> _serviceRepository;
-        private readonly IRepository<ModalityEntity, System.Guid> _modalityRepository;
-        private readonly IRepository<CoveragePlanEntity, System.Guid> _coveragePlanRepository;
-        private readonly IRepository<CoveragePlanServiceEntity, System.Guid> _coveragePlanServiceRepository;
-        private readonly IRepository<Message, System.Guid> _messageRepository;
-        private readonly IRepository<AuthorityBranch, System.Guid> _authorityBranchRepository;
-        private readonly IRepository<UserBranchAuthorities, System.Guid> _userBranchAuthoritiesRepository;
+        private readonly IRepository<PatientEntity, Guid> _patientRepository;
+        private readonly IRepository<PerformingPhysicianEntity, Guid> _physicianRepository;
+        private readonly IRepository<ReferringPhysicianEntity, Guid> _referringPhysicianRepository;
+        private readonly IRepository<ServiceEntity, Guid> _serviceRepository;
+        private readonly IRepository<ModalityEntity, Guid> _modalityRepository;
+        private readonly IRepository<CoveragePlanEntity, Guid> _coveragePlanRepository;
+        private readonly IRepository<CoveragePlanServiceEntity, Guid> _coveragePlanServiceRepository;
+        private readonly IRepository<Message, Guid> _messageRepository;
+        private readonly IRepository<AuthorityBranch, Guid> _authorityBranchRepository;
+        private readonly IRepository<UserBranchAuthorities, Guid> _userBranchAuthoritiesRepository;
 
         public DashboardAppService(
-            IRepository<PatientEntity, System.Guid> patientRepository,
-            IRepository<PerformingPhysicianEntity, System.Guid> physicianRepository,
-            IRepository<ReferringPhysicianEntity, System.Guid> referringPhysicianRepository,
-            IRepository<ServiceEntity, System.Guid> serviceRepository,
-            IRepository<ModalityEntity, System.Guid> modalityRepository,
-            IRepository<CoveragePlanEntity, System.Guid> coveragePlanRepository,
-            IRepository<CoveragePlanServiceEntity, System.Guid> coveragePlanServiceRepository,
-            IRepository<Message, System.Guid> messageRepository,
-            IRepository<AuthorityBranch, System.Guid> authorityBranchRepository,
-            IRepository<UserBranchAuthorities, System.Guid> userBranchAuthoritiesRepository)
+            IRepository<PatientEntity, Guid> patientRepository,
+            IRepository<PerformingPhysicianEntity, Guid> physicianRepository,
+            IRepository<ReferringPhysicianEntity, Guid> referringPhysicianRepository,
+            IRepository<ServiceEntity, Guid> serviceRepository,
+            IRepository<ModalityEntity, Guid> modalityRepository,
+            IRepository<CoveragePlanEntity, Guid> coveragePlanRepository,
+            IRepository<CoveragePlanServiceEntity, Guid> coveragePlanServiceRepository,
+            IRepository<Message, Guid> messageRepository,
+            IRepository<AuthorityBranch, Guid> authorityBranchRepository,
+            IRepository<UserBranchAuthorities, Guid> userBranchAuthoritiesRepository)
         {
             _patientRepository = patientRepository;
             _physicianRepository = physicianRepository;
@@ -55,8 +55,8 @@ namespace Melteria.Management.Dashboard
         public async Task<DashboardDataDto> GetDashboardDataAsync()
         {
             var dto = new DashboardDataDto();
-            var now = System.DateTime.UtcNow;
-            var monthStart = new System.DateTime(now.Year, now.Month, 1);
+            var now = DateTime.UtcNow;
+            var monthStart = new DateTime(now.Year, now.Month, 1);
 
             await LoadPatientDataAsync(dto, now, monthStart);
             await LoadPhysicianDataAsync(dto);
@@ -67,7 +67,7 @@ namespace Melteria.Management.Dashboard
             return dto;
         }
 
-        private async Task LoadPatientDataAsync(DashboardDataDto dto, System.DateTime now, System.DateTime monthStart)
+        private async Task LoadPatientDataAsync(DashboardDataDto dto, DateTime now, DateTime monthStart)
         {
             var qPatient = await _patientRepository.GetQueryableAsync();
 
@@ -75,7 +75,7 @@ namespace Melteria.Management.Dashboard
             dto.NewPatientsThisMonth = await qPatient.Where(p => p.CreationTime >= monthStart).LongCountAsync();
 
             var firstOfMonthTrend = now.AddMonths(-11);
-            firstOfMonthTrend = new System.DateTime(firstOfMonthTrend.Year, firstOfMonthTrend.Month, 1);
+            firstOfMonthTrend = new DateTime(firstOfMonthTrend.Year, firstOfMonthTrend.Month, 1);
 
             var patientsTrend = await qPatient.Where(p => p.CreationTime >= firstOfMonthTrend).Select(p => new { p.CreationTime }).ToListAsync();
             var registrationTrend = new List<RegistrationTrendPointDto>();
@@ -148,7 +148,7 @@ namespace Melteria.Management.Dashboard
 
             // Project into memory LINQ
             var physMg = modalityDistData
-                .SelectMany(p => p.ModalityGroups ?? Enumerable.Empty<Melteria.UserManagement.PerformingPhysician.PerformingPhysicianModalityGroupCalculationEntity>())
+                .SelectMany(p => p.ModalityGroups ?? Enumerable.Empty<PerformingPhysicianModalityGroupCalculationEntity>())
                 .SelectMany(mg => mg.ModalityGroups ?? new List<Melteria.UserManagement.PerformingPhysician.ModalityGroupValueObject>())
                 .GroupBy(g => g.ModalityGroupName)
                 .Select(g => new NameValueDto { Name = g.Key, Value = g.LongCount() })
@@ -210,7 +210,7 @@ namespace Melteria.Management.Dashboard
             }).ToList();
         }
 
-        private async Task LoadMessageDataAsync(DashboardDataDto dto, System.DateTime now)
+        private async Task LoadMessageDataAsync(DashboardDataDto dto, DateTime now)
         {
             var msgs = await _messageRepository.GetQueryableAsync();
             var trendStart = now.AddDays(-29).Date;

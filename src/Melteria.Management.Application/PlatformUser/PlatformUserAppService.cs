@@ -129,7 +129,7 @@ namespace Melteria.Management.PlatformUser
                 SurName = input.SurName,
                 CurrentUserId= CurrentUser?.Id,
                 CurrentUserName= CurrentUser?.UserName,
-                TenantId=(CurrentTenant.Id)
+                TenantId=CurrentTenant.Id
             });
 
             return FluentResults.Result.Ok(entity.ToPlatformUserDto()).ToResultDto<PlatformUserDto>();
@@ -152,7 +152,7 @@ namespace Melteria.Management.PlatformUser
 
         public async Task<ResultDto<UpdatePlatformUserDto>> GetUpdatePlatformUserAsync(Guid id)
         {
-            return FluentResults.Result.Ok(((await PlatformUserManager.GetAsync(id)).Value).ToUpdatePlatformUserDto()).ToResultDto<UpdatePlatformUserDto>();
+            return FluentResults.Result.Ok((await PlatformUserManager.GetAsync(id)).Value.ToUpdatePlatformUserDto()).ToResultDto<UpdatePlatformUserDto>();
         }
 
         public async Task<ResultDto<PlatformUserDto>> ToggleUserActivationAsync(Guid id, bool isActive)

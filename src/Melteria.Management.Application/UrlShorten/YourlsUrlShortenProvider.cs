@@ -69,7 +69,7 @@ public class YourlsUrlShortenProvider : IUrlShorten, ITransientDependency
         Dictionary<string, object> values;
         try
         {
-            values = ((JsonConvert.DeserializeObject<Dictionary<string, object>>(json)) ?? new Dictionary<string, object>());
+            values = JsonConvert.DeserializeObject<Dictionary<string, object>>(json) ?? new Dictionary<string, object>();
         }
         catch (JsonException)
         {

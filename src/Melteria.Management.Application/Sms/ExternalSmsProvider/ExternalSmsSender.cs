@@ -27,7 +27,7 @@ namespace Melteria.Management.Sms.ExternalSmsProvider
 
         public override async Task SendAsync(SmsMessage smsMessage)
         {
-            var baseUrl = (await _settingProvider.GetOrNullAsync("SMS.SMSProviderLink"));
+            var baseUrl = await _settingProvider.GetOrNullAsync("SMS.SMSProviderLink");
             Configuration.TestingMode = await _settingProvider.GetAsync<bool>("SMS.SMSTestMode", true);
             Configuration.TestNumber = (await _settingProvider.GetOrNullAsync("SMS.SMSTestNumber")) ?? Configuration.TestNumber;
 
