@@ -19,8 +19,8 @@ namespace Melteria.Management.Branch
 
         public async Task<ResultDto<BranchDto>> GetAsync(Guid id)
         {
-            var baseQuery = (await BranchManager.GetAsync(id)).Value;
-            var result = baseQuery.ToBranchDto();
+            var branch = (await BranchManager.GetAsync(id)).Value;
+            var result = branch.ToBranchDto();
             return Result.Ok(result).ToResultDto();
 
         }
