@@ -36,7 +36,7 @@ public class YourlsUrlShortenProvider : IUrlShorten, ITransientDependency
             return url;
         }
 
-        var timestamp = (int)DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;
+        var timestamp = (int)DateTime.UtcNow.Subtract(DateTime.UnixEpoch).TotalSeconds;
         var client = HttpClientFactory.CreateClient();
         var finalUrl = $"yourls-api.php?timestamp={timestamp}&signature={CreateMD5(timestamp.ToString() + UrlShortenConfiguration.Token)}&action=shorturl&format=json&url={HttpUtility.UrlEncode(url)}";
         client.BaseAddress = new Uri(UrlShortenConfiguration.BaseUrl);
