@@ -1,7 +1,6 @@
 using Dignite.Abp.NotificationCenter;
 using Dignite.Abp.Notifications;
 using Melteria.Management.UrlShorten;
-using System.Text.RegularExpressions;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.Emailing;
@@ -53,9 +52,7 @@ public class MailNotificationHandler :
 
         using (CurrentTenant.Change(eventData.TenantId))
         {
-            var regex = new Regex(@"\bhttps?:\/\/[^\s()<>]+(?:\([\w\d]+\)|([^\s\p{P}]|\/))");
-
-            var urls = regex.Matches(eventData.Data.Content).Select(match => match.Value).ToList();
+            var urls = UrlShortenExtensions.UrlPattern.Matches(eventData.Data.Content).Select(match => match.Value).ToList();
 
             var messageText = eventData.Data.Content;
 

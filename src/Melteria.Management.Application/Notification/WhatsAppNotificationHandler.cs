@@ -3,7 +3,6 @@ using Dignite.Abp.NotificationCenter;
 using Dignite.Abp.Notifications;
 using Melteria.Management.UrlShorten;
 using Microsoft.Extensions.Logging;
-using System.Text.RegularExpressions;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.MultiTenancy;
@@ -83,9 +82,7 @@ public class WhatsAppNotificationHandler :
             return text;
         }
 
-        var regex = new Regex(@"\bhttps?:\/\/[^\s()<>]+(?:\([\w\d]+\)|([^\s\p{P}]|\/))");
-
-        var urls = regex.Matches(text).Select(match => match.Value).Distinct().ToList();
+        var urls = UrlShortenExtensions.UrlPattern.Matches(text).Select(match => match.Value).Distinct().ToList();
 
         foreach (var url in urls)
         {

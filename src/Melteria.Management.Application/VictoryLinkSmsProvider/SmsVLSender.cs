@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Melteria.Management.Sms;
 using Melteria.Management.UrlShorten;
@@ -34,15 +31,7 @@ public class VlSmsSender : SmsSenderBase<VictoryLinkConfiguration>, ITransientDe
         Configuration.TestingMode = await _settingProvider.GetAsync<bool>("SMS.SMSTestMode", true);
         Configuration.TestNumber = (await _settingProvider.GetOrNullAsync("SMS.SMSTestNumber")) ?? Configuration.TestNumber;
 
-       var urlPattern = new Regex(@"\bhttps?:\/\/[^\s()<>]+(?:\([\w\d]+\)|([^\s\p{P}]|\/))");
-        List<string> urls = urlPattern.Matches(smsMessage.Text).Select(match => match.Value).ToList();
-        string messageText = smsMessage.Text;
-
-        foreach (var url in urls)
-        {
-            var shortUrl = await UrlShorten.Shorten(url);
-            messageText = messageText.Replace(url, shortUrl);
-        }
+        string messageText = await UrlShorten.ShortenUrlsAsync(smsMessage.Text);
 
         var getUrl = $"KannelSending/service.asmx/SendSMS?UserName={System.Uri.EscapeDataString(Configuration.UserId)}&Password={System.Uri.EscapeDataString(Configuration.Password)}&SMSText={System.Uri.EscapeDataString(messageText)}&SMSLang=A&SMSSender={System.Uri.EscapeDataString(Configuration.Sender)}&SMSReceiver={System.Uri.EscapeDataString(Configuration.TestingMode ? Configuration.TestNumber : smsMessage.PhoneNumber)}&";
 

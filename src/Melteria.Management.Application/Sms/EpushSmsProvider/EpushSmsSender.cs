@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Melteria.Management.Sms;
 using Melteria.Management.UrlShorten;
@@ -33,15 +30,7 @@ public class EpushSmsSender : SmsSenderBase<Melteria.Management.EpushSmsProvider
         Configuration.TestingMode = await _settingProvider.GetAsync<bool>("SMS.SMSTestMode", true);
         Configuration.TestNumber = (await _settingProvider.GetOrNullAsync("SMS.SMSTestNumber")) ?? Configuration.TestNumber;
 
-       var urlPattern = new Regex(@"\bhttps?:\/\/[^\s()<>]+(?:\([\w\d]+\)|([^\s\p{P}]|\/))");
-        List<string> urls = urlPattern.Matches(smsMessage.Text).Select(match => match.Value).ToList();
-        string messageText = smsMessage.Text;
-
-        foreach (var url in urls)
-        {
-            var shortUrl = await UrlShorten.Shorten(url);
-            messageText = messageText.Replace(url, shortUrl);
-        }
+        string messageText = await UrlShorten.ShortenUrlsAsync(smsMessage.Text);
 
         var getUrl = string.Format(Configuration.Url, System.Uri.EscapeDataString(Configuration.UserId), System.Uri.EscapeDataString(Configuration.Password), System.Uri.EscapeDataString(messageText), System.Uri.EscapeDataString(Configuration.Sender), System.Uri.EscapeDataString(Configuration.TestingMode ? Configuration.TestNumber : smsMessage.PhoneNumber));
         var client = HttpClientFactory.CreateClient();

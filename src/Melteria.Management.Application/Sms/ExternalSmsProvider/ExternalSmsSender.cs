@@ -1,8 +1,5 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Net.Http.Json;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Melteria.Management.UrlShorten;
 using Volo.Abp.DependencyInjection;
@@ -36,17 +33,7 @@ namespace Melteria.Management.Sms.ExternalSmsProvider
                 throw new InvalidOperationException("SMS Provider Link is not configured for external SMS service.");
             }
 
-            var urlPattern = new Regex(@"\bhttps?:\/\/[^\s()<>]+(?:\([\w\d]+\)|([^\s\p{P}]|\/))");
-            List<string>? urls = urlPattern.Matches(smsMessage.Text)
-                                       .Select(match => match.Value)
-                                       .ToList();
-            string messageText = smsMessage.Text;
-
-            foreach (var url in urls)
-            {
-                var shortUrl = await _urlShorten.Shorten(url);
-                messageText = messageText.Replace(url, shortUrl);
-            }
+            string messageText = await _urlShorten.ShortenUrlsAsync(smsMessage.Text);
 
             var payload = new
             {
