@@ -86,9 +86,9 @@ public static class ManagementDbContextModelCreatingExtensions
         builder.Entity<InsurerUserEntity>(b =>
         {
             b.ToTable("InsurerUsers");
-            b.Property(x => x.UserName).IsRequired().HasMaxLength(256);
+            b.Property(x => x.UserName).IsRequired().HasMaxLength(IdentityUserConsts.MaxUserNameLength);
             b.Property(x => x.Name).HasMaxLength(256);
-            b.Property(x => x.Email).HasMaxLength(256);
+            b.Property(x => x.Email).HasMaxLength(IdentityUserConsts.MaxEmailLength);
             b.Property(x => x.ProviderName).HasMaxLength(256);
             b.HasIndex(x => x.ProviderId);
             b.HasIndex(x => x.IdentityUserId);

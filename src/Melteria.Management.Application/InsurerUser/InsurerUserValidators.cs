@@ -1,6 +1,7 @@
 using FluentValidation;
 using Melteria.Management.Localization;
 using Microsoft.Extensions.Localization;
+using Volo.Abp.Identity;
 
 namespace Melteria.Management.InsurerUser;
 
@@ -9,10 +10,10 @@ public sealed class CreateInsurerUserDtoValidator : AbstractValidator<CreateInsu
     public CreateInsurerUserDtoValidator(IStringLocalizer<ManagementResource> localizer)
     {
         RuleFor(x => x.ProviderId).NotEmpty().WithMessage(localizer[ManagementDomainErrorCodes.CannotBeEmpty, "ProviderId", "InsurerUser"]);
-        RuleFor(x => x.UserName).NotEmpty().WithMessage(localizer[ManagementDomainErrorCodes.CannotBeEmpty, "UserName", "InsurerUser"]).MaximumLength(256);
+        RuleFor(x => x.UserName).NotEmpty().WithMessage(localizer[ManagementDomainErrorCodes.CannotBeEmpty, "UserName", "InsurerUser"]).MaximumLength(IdentityUserConsts.MaxUserNameLength);
         RuleFor(x => x.Name).NotEmpty().WithMessage(localizer[ManagementDomainErrorCodes.CannotBeEmpty, "Name", "InsurerUser"]).MaximumLength(256);
         RuleFor(x => x.Password).NotEmpty().WithMessage(localizer[ManagementDomainErrorCodes.CannotBeEmpty, "Password", "InsurerUser"]);
-        RuleFor(x => x.Email).MaximumLength(256);
+        RuleFor(x => x.Email).MaximumLength(IdentityUserConsts.MaxEmailLength);
     }
 }
 
@@ -21,6 +22,6 @@ public sealed class UpdateInsurerUserDtoValidator : AbstractValidator<UpdateInsu
     public UpdateInsurerUserDtoValidator(IStringLocalizer<ManagementResource> localizer)
     {
         RuleFor(x => x.Name).NotEmpty().WithMessage(localizer[ManagementDomainErrorCodes.CannotBeEmpty, "Name", "InsurerUser"]).MaximumLength(256);
-        RuleFor(x => x.Email).MaximumLength(256);
+        RuleFor(x => x.Email).MaximumLength(IdentityUserConsts.MaxEmailLength);
     }
 }
