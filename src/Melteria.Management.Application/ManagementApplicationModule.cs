@@ -102,14 +102,14 @@ public class ManagementApplicationModule : AbpModule
                 vl.TestNumber = configuration["SmsProviders:VictoryLink:TestNumber"] ?? string.Empty;
             });
 
-            options.Providers.Configure<EpushConfiguration>("epush", vl =>
+            options.Providers.Configure<EpushConfiguration>("epush", ep =>
             {
-                vl.UserId = configuration["SmsProviders:Epush:UserId"] ?? string.Empty;
-                vl.Password = configuration["SmsProviders:Epush:Password"] ?? string.Empty;
-                vl.Sender = configuration["SmsProviders:Epush:Sender"] ?? string.Empty;
-                vl.Url = configuration["SmsProviders:Epush:Url"] ?? string.Empty;
-                vl.TestingMode = bool.Parse(configuration["SmsProviders:Epush:TestingMode"] ?? "true");
-                vl.TestNumber = configuration["SmsProviders:Epush:TestNumber"] ?? string.Empty;
+                ep.UserId = configuration["SmsProviders:Epush:UserId"] ?? string.Empty;
+                ep.Password = configuration["SmsProviders:Epush:Password"] ?? string.Empty;
+                ep.Sender = configuration["SmsProviders:Epush:Sender"] ?? string.Empty;
+                ep.Url = configuration["SmsProviders:Epush:Url"] ?? string.Empty;
+                ep.TestingMode = bool.Parse(configuration["SmsProviders:Epush:TestingMode"] ?? "true");
+                ep.TestNumber = configuration["SmsProviders:Epush:TestNumber"] ?? string.Empty;
             });
 
             options.Providers.Configure<ExternalSmsConfiguration>("external", ext =>
